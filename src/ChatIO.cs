@@ -28,13 +28,16 @@ namespace ChatLibrary
         /// <summary>
         /// Reads one packet up to the 0xFF terminator, or up to the end of the stream, and drops
         /// the terminator. At end of stream ReadByte returns -1, which the cast turns into 0xFF.
+        /// Returns null when the stream has already ended.
         /// </summary>
         public byte[] ReadToNull()
         {
             List<byte> buffer = new List<byte>();
-            buffer.Add((byte)xStream.ReadByte());
-            while (buffer[buffer.Count - 1] != 0xFF &&
-                xStream.Length != xStream.Position)
+            int First = xStream.ReadByte();
+            if (First == -1)
+                return null;
+            buffer.Add((byte)First);
+            while (buffer[buffer.Count - 1] != 0xFF && !IsAtEnd)
                 buffer.Add((byte)xStream.ReadByte());
             if (buffer[buffer.Count - 1] == 0xFF)
                 buffer.RemoveAt(buffer.Count - 1);
@@ -42,12 +45,15 @@ namespace ChatLibrary
         }
         #endregion
         #region Public Properties
+        /// <summary>
+        /// A stream that cannot seek, such as a connection, is never at its end: ReadByte waits
+        /// for its next byte.
+        /// </summary>
         public bool IsAtEnd
         {
             get
             {
-                // Length and Position throw on streams that cannot seek.
-                return xStream.Position == xStream.Length;
+                return xStream.CanSeek && xStream.Position == xStream.Length;
             }
         }
         #endregion

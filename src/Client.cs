@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -98,11 +99,22 @@ namespace ChatLibrary
                     // code.
                     byte[] Buffer = new byte[2];
                     Buffer[1] = 1;
-                    this.SendData(Buffer);
+                    try
+                    {
+                        this.SendData(Buffer);
+                    }
+                    catch (IOException)
+                    {
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
                     return;
                 case Codes.Action:
                     if (Data.Length < 2)
                         return;
+                    if (WhenActioned != null)
+                        WhenActioned((Action)Data[1]);
                     switch ((Action)Data[1])
                     {
                         case Action.PopupMessage:
@@ -142,17 +154,36 @@ namespace ChatLibrary
                     return;
             }
         }
+        /// <summary>
+        /// Ends quietly when the stream ends or when the connection is closed, by the Disconnect
+        /// handler or by the other side.
+        /// </summary>
         private void ReadStream()
         {
-            while(xConnection.Connected)
+            byte[] Packet;
+            try
             {
-                // Spins while no data is buffered. Application.DoEvents pumps messages on this
-                // worker thread, not the UI thread.
-                while (xStream.IsAtEnd)
-                    Application.DoEvents();
-                Thread local = new Thread(this.ParseInput);
-                local.Start(xStream.ReadToNull());
+                while (true)
+                {
+                    // Spins while a seekable stream has no more data. Application.DoEvents pumps
+                    // messages on this worker thread, not the UI thread.
+                    while (xStream.IsAtEnd)
+                        Application.DoEvents();
+                    Packet = xStream.ReadToNull();
+                    if (Packet == null)
+                        break;
+                    Thread local = new Thread(this.ParseInput);
+                    local.Start(Packet);
+                }
             }
+            catch (IOException)
+            {
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+            xConnection.Close();
+            return;
         }
         #endregion
     }

@@ -71,20 +71,24 @@ namespace ChatLibrary.Tests
             }
             return true;
         }
-        private Recorder Connect()
+        private User Join(System.Action Connecting)
         {
             int Before = xServer.Users.Length;
-            Recorder Joining = new Recorder(new Client(IPAddress.Loopback, xPort));
-            Assert.True(WaitFor(() => xServer.Users.Length == Before + 1));
-            Joining.Joined = xServer.Users.Last();
-            return Joining;
-        }
-        private User ConnectSilent(TcpClient Silent)
-        {
-            int Before = xServer.Users.Length;
-            Silent.Connect(IPAddress.Loopback, xPort);
+            Connecting();
             Assert.True(WaitFor(() => xServer.Users.Length == Before + 1));
             return xServer.Users.Last();
+        }
+        private Recorder Connect()
+        {
+            Recorder Joining = null;
+            User Joined = Join(() => Joining = new Recorder(new Client(IPAddress.Loopback, xPort)));
+            Joining.Joined = Joined;
+            return Joining;
+        }
+        private void ConnectSilent(TcpClient Silent)
+        {
+            Join(() => Silent.Connect(IPAddress.Loopback, xPort));
+            return;
         }
         private static byte[] MessagePacket(string Text)
         {

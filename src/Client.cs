@@ -59,6 +59,14 @@ namespace ChatLibrary
         }
         #endregion
         #region Public Methods
+        /// <summary>
+        /// Closes the connection when the caller is done with it; the reader thread then ends.
+        /// </summary>
+        public void Close()
+        {
+            xConnection.Close();
+            return;
+        }
         public void SendMessage(string xMessage)
         {
             if (xMessage == null || xMessage == "")

@@ -77,8 +77,7 @@ namespace ChatExample
                     break;
                 }
             }
-            // The client's reader thread would keep the process alive.
-            Environment.Exit(0);
+            Instance.Close();
             return;
         }
         #endregion
